@@ -112,6 +112,8 @@ namespace com.bratanix
       CloseEverything();
       try
       {
+        // Mono's ReadExisting waits ReadTimeout for data; 0 keeps SerialTimer from blocking the UI.
+        prm.In.ReadTimeout = 0;
         prm.In.Open();
         SerialTimer.Enabled = true;
       }
