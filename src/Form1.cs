@@ -452,8 +452,9 @@ namespace com.bratanix
       if(res == DialogResult.OK)
       {
         prm = (Params)p;
-        OpenPorts();
       }
+      // Clone closed the ports of the old settings, so they are reopened after Cancel too.
+      OpenPorts();
     }
 
     void Exit_Click(object sender, EventArgs e)
