@@ -9,6 +9,7 @@ gcc -shared -fPIC -o $dir/ptyioctl.so "$(dirname "$0")/ptyioctl.c" -ldl
 for pair in in:thermometers out:relay; do
   a=$dir/${pair%%:*}; b=$dir/${pair#*:}
   [ -e "$a" ] && [ -e "$b" ] && continue
+  rm -f "$a" "$b"
   socat pty,link=$a,raw,echo=0 pty,link=$b,raw,echo=0 &
   while [ ! -e "$a" ] || [ ! -e "$b" ]; do sleep 0.1; done
 done
