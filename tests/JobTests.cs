@@ -93,7 +93,7 @@ namespace com.bratanix.Tests
         // The dialog is driven with the mouse (xdotool) on the 1024x768 screen of the README's command.
         static void Dialog(string phone, bool ok)
         {
-            Thread.Sleep(3000);
+            Thread.Sleep(5000);
             Xdotool("mousemove 660 466 click 1 sleep 0.5 click 1 sleep 0.5 key ctrl+a type " + phone);
             Xdotool("key Return sleep 0.5 mousemove " + (ok ? "712" : "786") + " 600 click 1");
         }
