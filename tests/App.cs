@@ -81,12 +81,18 @@ namespace com.bratanix.Tests
             relay = Start("python3", "-u " + Stubs + "/relay.py /tmp/frigo/relay", true);
             relay.OutputDataReceived += (s, e) => Relay.Add(e.Data);
             relay.BeginOutputReadLine();
+            int port = FreePort();
+            gateway = Start("python3", string.Format("{0}/sms-gateway.py {1} frigo frigo {2}", Stubs, port, SmsRecord), false);
+            SmsUrl = string.Format("http://127.0.0.1:{0}/sms", port);
+        }
+
+        public static int FreePort()
+        {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            gateway = Start("python3", string.Format("{0}/sms-gateway.py {1} frigo frigo {2}", Stubs, port, SmsRecord), false);
-            SmsUrl = string.Format("http://127.0.0.1:{0}/sms", port);
+            return port;
         }
 
         public static Process Start(string file, string args, bool output)

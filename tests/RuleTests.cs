@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.IO.Ports;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -112,11 +111,7 @@ namespace com.bratanix.Tests
         [Fact]
         public void iRemotePost_PostsTheFieldsAndHandsBackTheAnswerOrTheError()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            string url = string.Format("http://127.0.0.1:{0}/sms/", port);
+            string url = string.Format("http://127.0.0.1:{0}/sms/", Devices.FreePort());
             using (Form owner = new Form())
             using (HttpListener server = new HttpListener())
             {

@@ -27,18 +27,20 @@ namespace Mono.WebKit
             control = Control.FromHandle(handle);
             ui = SynchronizationContext.Current;
             document = (IDocument)new ScriptDocument().GetTransparentProxy();
-            Thread input = new Thread(ReadInput);
-            input.IsBackground = true;
-            input.Start();
+            // Only the first engine of the program reads standard input.
+            if (Interlocked.Exchange(ref reading, 1) == 0)
+            {
+                Thread input = new Thread(ReadInput);
+                input.IsBackground = true;
+                input.Start();
+            }
             return true;
         }
 
-        // Only the first engine of the program reads standard input.
         static int reading;
 
         void ReadInput()
         {
-            if (Interlocked.Exchange(ref reading, 1) == 1) return;
             string line;
             while ((line = Console.In.ReadLine()) != null)
             {
@@ -53,12 +55,12 @@ namespace Mono.WebKit
             string[] parts = (string[])state;
             object target = ((System.Windows.Forms.WebBrowser)control).ObjectForScripting;
             MethodInfo m = target == null ? null : target.GetType().GetMethod(parts[0]);
-            if (m == null || m.GetParameters().Length != parts.Length - 1)
+            ParameterInfo[] pi = m == null ? null : m.GetParameters();
+            if (pi == null || pi.Length != parts.Length - 1)
             {
                 Console.Error.WriteLine("no method {0} with {1} arguments", parts[0], parts.Length - 1);
                 return;
             }
-            ParameterInfo[] pi = m.GetParameters();
             object[] args = new object[pi.Length];
             for (int i = 0; i < pi.Length; i++)
                 args[i] = Convert.ChangeType(parts[i + 1], pi[i].ParameterType, CultureInfo.InvariantCulture);
