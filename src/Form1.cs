@@ -30,6 +30,7 @@ namespace com.bratanix
     private bool PageLoaded = false;
     List<Sampling> slist = new List<Sampling>();
     Sampling cur = null;
+    string rest = string.Empty;
     bool in_timer = false;
     WaitCallback wc = null;
     SendSamplingDelegate ssd = null;
@@ -281,6 +282,7 @@ namespace com.bratanix
         }
         else
         {
+          if(th.AlarmTimer != null) th.AlarmTimer.Dispose();
           // A reading exactly equal to a window value matches neither test, so it counts as back
           // in range and clears the pending timer.
           if(s.Temperature < th.LowWindow || s.Temperature > th.HighWindow)
@@ -364,6 +366,7 @@ namespace com.bratanix
       {
         try
         {
+          if(sp != null) sp.Stop();
           sp = new SoundPlayer("alarm.wav");
           sp.PlayLooping();
         }
@@ -474,11 +477,13 @@ namespace com.bratanix
       in_serialtimer = true;
       try
       {
-        string s = prm.In.ReadExisting();
+        string s = rest + prm.In.ReadExisting();
         // The stream is split on CR. '@' starts a sample, 'I' and 'V' lines fill it, and '$'
-        // queues it if it is valid. Other lines are ignored.
+        // queues it if it is valid. Other lines are ignored. The text after the last CR is a line
+        // still arriving, kept for the next tick.
         string[] ss = s.Split(new char[] { '\r' });
-        for (int i=0; i<ss.Length; i++)
+        rest = ss[ss.Length - 1];
+        for (int i=0; i<ss.Length - 1; i++)
         {
           s = ss[i];
           if(s.Length == 0) continue;
@@ -488,13 +493,13 @@ namespace com.bratanix
               cur = new Sampling();
               break;
             case 'I':
-              cur.SetI(s);
+              if(cur != null) cur.SetI(s);
               break;
             case 'V':
-              cur.SetV(s);
+              if(cur != null) cur.SetV(s);
               break;
             case '$':
-              if(cur.IsValid)
+              if(cur != null && cur.IsValid)
               {
                 lock(slist)
                 {
@@ -555,8 +560,10 @@ namespace com.bratanix
           ReportBrowser.Tag = output;
         }
       }
-      catch
-      {}
+      catch(Exception ex)
+      {
+        MessageBox.Show(ex.Message);
+      }
     }
 
     private void ReportBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)

@@ -76,13 +76,14 @@ namespace com.bratanix
                 con.Open();
 
                 
-                SQLiteCommand c1 = new SQLiteCommand();
-
-                // Every table listed in chktable.xml must exist or be brought up to date before
-                // the connection is published through DB.
-                if (!CheckTablesByXML(con, AppPath + STR_Chktablexml, c1))
+                using (SQLiteCommand c1 = new SQLiteCommand())
                 {
-                    throw new Exception(STR_TableCreationFailed);
+                    // Every table listed in chktable.xml must exist or be brought up to date before
+                    // the connection is published through DB.
+                    if (!CheckTablesByXML(con, AppPath + STR_Chktablexml, c1))
+                    {
+                        throw new Exception(STR_TableCreationFailed);
+                    }
                 }
 
                 // db is set only after the schema check passes, so a failed start leaves DB null.
@@ -362,10 +363,6 @@ namespace com.bratanix
 
                     }
 
-                    // retval is reset for each column, so a failure in the excommand list above
-                    // does not by itself make the check fail once columns are examined.
-                    retval = true;
-
                     if (!b)
                     {
                         foreach (string s in values[i])
@@ -557,8 +554,7 @@ namespace com.bratanix
                 xw.WriteWhitespace("\r\n");
                 xw.WriteStartElement("upload");
                 xw.WriteAttributeString("DateCreated", now.ToString("yyyy-MM-dd"));
-                // The AFM attribute is written from User; Afm is only tested for emptiness.
-                xw.WriteAttributeString("AFM", s);
+                xw.WriteAttributeString("AFM", Afm);
 
                 int I = 0;
                 for (int i = 0; i < dv.Count; i++)
@@ -566,6 +562,12 @@ namespace com.bratanix
                     // Rows whose REFID is not positive are left out of the upload.
                     if (Convert.ToInt32(dv[i]["REFID"]) > 0)
                     {
+                        // An upload holds at most 100 records; the user is told of the rows left out.
+                        if (I == 100)
+                        {
+                            MessageBox.Show("Το αρχείο περιέχει μόνο τις πρώτες 100 εγγραφές!", Application.ProductName);
+                            break;
+                        }
 
                         xw.WriteStartElement("parast_d");
 
@@ -590,7 +592,7 @@ namespace com.bratanix
                         xw.WriteAttributeString("REF_ID",Convert.ToInt32(dv[i]["REFID"]).ToString());
                         xw.WriteEndElement();
                         xw.WriteWhitespace("\r\n");
-                        if (++I > 100) break;
+                        ++I;
                     }
                 }
                 xw.WriteEndElement();

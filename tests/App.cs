@@ -188,6 +188,16 @@ namespace com.bratanix.Tests
             Assert.NotNull(Output.WaitFor(string.Format("ThermoCount(\"{0}\",{1})", id, temperature), from));
         }
 
+        /// <summary>Text written as it is to the thermometer reader's end of the serial line.</summary>
+        public void Write(string text)
+        {
+            using (FileStream f = new FileStream("/tmp/frigo/thermometers", FileMode.Open, FileAccess.Write))
+            {
+                byte[] b = System.Text.Encoding.ASCII.GetBytes(text);
+                f.Write(b, 0, b.Length);
+            }
+        }
+
         public static List<string> Rows(string sql)
         {
             List<string> rows = new List<string>();

@@ -40,7 +40,12 @@ namespace com.bratanix.Tests
         {
             using (App app = new App())
             {
-                app.Reading(T1, "5.5");
+                // A sample split across two ticks of the reader's timer.
+                int from = app.Output.Count;
+                app.Write("@\rI000000" + T1 + "00\rV0002");
+                Thread.Sleep(1500);
+                app.Write("2600\r$\r");
+                Assert.NotNull(app.Output.WaitFor("ThermoCount(\"" + T1 + "\",5.5)", from));
                 app.Reading(T2, "-20.25");
                 app.Reading("FFFFFFFFFFFF", "1");
                 app.Reading("000000000003", "1");

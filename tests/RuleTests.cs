@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using Microsoft.Win32;
 using Xunit;
 
@@ -163,6 +166,35 @@ namespace com.bratanix.Tests
             s.SetI(I + "0");
             s.SetV(V);
             Assert.False(s.IsValid);
+        }
+
+        [Fact]
+        public void msFillData_WritesTheTaxNumberAndAtMost100RecordsTellingOfTheRest()
+        {
+            DataTable t = new DataTable();
+            foreach (string c in "REFID INVPKIND VAT SURNAME NAME DEH VATPERC EFK QUA SEQ NR INVDATE TRANSPORTCODE TRANSPORTID".Split(' '))
+                t.Columns.Add(c);
+            for (int i = 1; i <= 102; i++)
+                t.Rows.Add(i, 1, "099999999", "Παπάς", "Νίκος", 7, 24, 0, 10, "Α", i, "2026-12-01", 1, "ΚΑΥ 1234");
+            DataSet ds = new DataSet();
+            ds.Tables.Add(t);
+            int messages = 0;
+            using (System.Windows.Forms.Timer close = new System.Windows.Forms.Timer())
+            {
+                close.Interval = 500;
+                close.Tick += (sender, e) =>
+                {
+                    foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>())) { messages++; f.Close(); }
+                };
+                close.Start();
+                MemoryStream ms = iFunc.msFillData(ds, "frigo", "123456789", 0);
+                ms.Position = 0;
+                XmlDocument doc = new XmlDocument();
+                doc.Load(ms);
+                Assert.Equal("123456789", doc.DocumentElement.GetAttribute("AFM"));
+                Assert.Equal(100, doc.GetElementsByTagName("parast_d").Count);
+                Assert.Equal(1, messages);
+            }
         }
 
         [Fact]
