@@ -80,9 +80,8 @@ namespace com.bratanix
       WebBrowser1.ObjectForScripting = this;
       ReportBrowser.Left = WebBrowser1.Left + PADDING;
       ReportBrowser.Top = WebBrowser1.Top + PADDING;
-      // 40 is twice PADDING, so the report is inset equally on every side.
-      ReportBrowser.Width = WebBrowser1.Width - 40;
-      ReportBrowser.Height = WebBrowser1.Height - 40;
+      ReportBrowser.Width = WebBrowser1.Width - 2 * PADDING;
+      ReportBrowser.Height = WebBrowser1.Height - 2 * PADDING;
 
       prm = new Params(false, Form1.STR_FrigoAlarm);
       prm.Load();

@@ -54,7 +54,7 @@ namespace com.bratanix
                     // Four hex digits are read as a signed 16-bit value in hundredths of a degree,
                     // e.g. "0929" gives 2345/100 = 23.45 and "FF38" gives -200/100 = -2.00.
                     // Temperature stays decimal.MinValue if parsing fails.
-                    temp = (decimal)Convert.ToInt16(hex, 16) / 100m;
+                    temp = Convert.ToInt16(hex, 16) / 100m;
                 }
                 catch
                 {
