@@ -196,7 +196,7 @@ namespace com.bratanix
                             continue;
                         }
 
-                        mstruct m = new mstruct(tname);
+                        TableCommands m = new TableCommands(tname);
 
                         foreach (XmlNode n in node.ChildNodes)
                         {
@@ -241,7 +241,7 @@ namespace com.bratanix
                 }
                 // Tables are checked in file order and the first failure stops the rest, so tables
                 // that others depend on must come first.
-                foreach (mstruct m in alist)
+                foreach (TableCommands m in alist)
                 {
                     if (!CheckTable(con, m, cmd))
                         return false;
@@ -262,24 +262,24 @@ namespace com.bratanix
         /// Parsed commands for one table: cmds create it, excmds run when it exists, and notexccmds
         /// maps a column name to the statements that add that column.
         /// </summary>
-        class mstruct
+        class TableCommands
         {
             internal string table = string.Empty;
             internal List<string> cmds;
             internal List<string> excmds;
             internal Dictionary<string, List<string>> notexccmds;
 
-            internal mstruct()
+            internal TableCommands()
             {
-                inner(string.Empty);
+                Init(string.Empty);
             }
 
-            internal mstruct(string table)
+            internal TableCommands(string table)
             {
-                inner(table);
+                Init(table);
             }
 
-            void inner(string s)
+            void Init(string s)
             {
                 table = s;
                 cmds = new List<string>();
@@ -294,7 +294,7 @@ namespace com.bratanix
         /// listed column that a count query shows is missing. p counts the column statements that
         /// succeed.
         /// </summary>
-        private static bool CheckTable(IDbConnection con, mstruct m, IDbCommand c1)
+        private static bool CheckTable(IDbConnection con, TableCommands m, IDbCommand c1)
         {
             int p = 0;
 
