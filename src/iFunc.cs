@@ -219,7 +219,7 @@ namespace com.bratanix
                                     // Several notexccommand elements for the same column add to
                                     // one list; the text is split on ';' so each statement runs
                                     // separately, e.g. "ALTER A; ALTER B" gives two commands.
-                                    List<string> l = m.notexccmds.ContainsKey(s) ? (m.notexccmds[s]) : null;
+                                    List<string> l = m.notexccmds.ContainsKey(s) ? m.notexccmds[s] : null;
                                     if (l == null)
                                     {
                                         m.notexccmds[s] = l = new List<string>();
@@ -355,7 +355,7 @@ namespace com.bratanix
                                                         keys[i],
                                                         m.table);
                         ao = c1.ExecuteScalar();
-                        b = (ao == null ? false : true);
+                        b = ao != null;
 
                     }
                     catch
@@ -478,9 +478,8 @@ namespace com.bratanix
 
         internal static DialogResult ConfirmDeletion()
         {
-            DialogResult result = MessageBox.Show("Είστε σίγουροι ότι θέλετε να διαγράψετε την τρέχουσα εγγραφή;", "Επιβεβαίωση Διαγραφής",
+            return MessageBox.Show("Είστε σίγουροι ότι θέλετε να διαγράψετε την τρέχουσα εγγραφή;", "Επιβεβαίωση Διαγραφής",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-            return result;
         }
 
         internal static void OnlyDigits(KeyPressEventArgs e)
