@@ -535,7 +535,6 @@ namespace com.bratanix
                 MessageBox.Show("Δεν καθορίστηκε ο ΑΦΜ του εκδότη!", Application.ProductName);
                 return null;
             }
-            string s = User;
             
             
             try
